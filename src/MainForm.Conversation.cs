@@ -38,10 +38,9 @@ namespace CodexLauncher {
                     conversationOperationLease = _conversationHistory.AcquireExclusiveOperation();
                     try { await _injector.StopAsync(); } catch { }
                     stoppedByThisRestore = true;
-                    await Task.Run(() => StopCodexForConversationOperation());
+                    await Task.Run(() => StopCodexForOperation());
                     PostStatus("正在恢复对话…");
-                    IProgress<ConversationOperationProgress> restoreProgress = new Progress<ConversationOperationProgress>(progress =>
-                        PostProgress("恢复对话", progress.Percent, progress.Message, true, false, false));
+                    IProgress<ConversationOperationProgress> restoreProgress = new Progress<ConversationOperationProgress>(HandleConversationRestoreProgress);
                     var result = await _conversationHistory.RestoreLatestAndRepairAsync(restoreProgress, CancellationToken.None, conversationOperationLease);
                     string summary = !result.UsedBackup ? "未找到备份，已修复本机现存会话" :
                         "已合并 " + result.InsertedThreads + " 条索引、补回 " + result.RestoredFiles + " 个文件";
@@ -66,7 +65,7 @@ namespace CodexLauncher {
                 }
                 if (stoppedByThisRestore) {
                     PostStatus("正在重新打开 Codex…");
-                    await DoStartCodexAsync(payload, true, conversationOperationLease, false, null);
+                    await HandleLaunchCodexAsync(true, conversationOperationLease, false, null);
                 }
             } finally {
                 if (conversationOperationLease != null) conversationOperationLease.Dispose();
@@ -103,11 +102,10 @@ namespace CodexLauncher {
                     conversationOperationLease = _conversationHistory.AcquireExclusiveOperation();
                     try { await _injector.StopAsync(); } catch { }
                     stoppedByRepair = true;
-                    await Task.Run(() => StopCodexForConversationOperation());
+                    await Task.Run(() => StopCodexForOperation());
                     await WaitForCodexFullyStoppedAsync();
                     PostStatus("正在恢复侧边栏对话…");
-                    IProgress<ConversationOperationProgress> repairProgress = new Progress<ConversationOperationProgress>(progress =>
-                        PostProgress("恢复侧边栏对话", progress.Percent, progress.Message, true, false, false));
+                    IProgress<ConversationOperationProgress> repairProgress = new Progress<ConversationOperationProgress>(HandleSidebarRestoreProgress);
                     var result = await _conversationHistory.RepairSidebarFromLocalAsync(
                         repairProgress, CancellationToken.None, conversationOperationLease);
                     string summary = "已扫描 " + result.LocalThreadsFound + " 条本机对话";
@@ -130,12 +128,54 @@ namespace CodexLauncher {
                 }
                 if (stoppedByRepair) {
                     PostStatus("正在重新打开 Codex…");
-                    await DoStartCodexAsync(payload, true, conversationOperationLease, false, null);
+                    await HandleLaunchCodexAsync(true, conversationOperationLease, false, null);
                 }
             } finally {
                 if (conversationOperationLease != null) conversationOperationLease.Dispose();
                 PostProgress("侧边栏修复流程结束", 100, "", false, true, false);
                 SetConversationOperationUi(false, "sidebar");
+                Interlocked.Exchange(ref _conversationOperationActive, 0);
+            }
+        }
+
+        private async Task DoBackupConversationsAsync() {
+            if (Interlocked.CompareExchange(ref _conversationOperationActive, 1, 0) != 0) {
+                PostToast("已有对话备份、恢复或侧栏修复任务正在运行", true);
+                return;
+            }
+            bool codexWasRunning = IsAnyCodexProcessRunning();
+            ConversationOperationLease conversationOperationLease = null;
+            SetConversationOperationUi(true, "backup");
+            PostProgress("备份对话", 5, codexWasRunning ? "正在安全退出 Codex…" : "正在准备备份…", true, false, false);
+            PostLog("开始备份对话。", "info");
+            try {
+                try {
+                    conversationOperationLease = _conversationHistory.AcquireExclusiveOperation();
+                    if (codexWasRunning) {
+                        try { await _injector.StopAsync(); } catch { }
+                        await Task.Run(() => StopCodexForOperation());
+                    }
+                    PostStatus("正在备份对话…");
+                    IProgress<ConversationOperationProgress> backupProgress = new Progress<ConversationOperationProgress>(HandleConversationBackupProgress);
+                    var result = await _conversationHistory.BackupAsync(backupProgress, CancellationToken.None, conversationOperationLease);
+                    string summary = "已备份 " + result.FileCount + " 个文件（" + FormatFileSize(result.Backup.SizeBytes) + "）";
+                    PostProgress("备份对话完成", 100, summary, false, true, false);
+                    PostStatus("对话备份完成");
+                    PostLog("对话备份完成：" + summary, "ok");
+                    PostToast("对话备份完成", false);
+                } catch (Exception ex) {
+                    PostProgress("备份对话失败", 100, ex.Message, false, true, true);
+                    PostStatus("对话备份失败");
+                    PostToast("对话备份失败: " + ex.Message, true);
+                    PostLog("对话备份失败: " + ex.Message, "error");
+                }
+                if (codexWasRunning) {
+                    PostStatus("正在重新打开 Codex…");
+                    await HandleLaunchCodexAsync(true, conversationOperationLease, false, null);
+                }
+            } finally {
+                if (conversationOperationLease != null) conversationOperationLease.Dispose();
+                SetConversationOperationUi(false, "backup");
                 Interlocked.Exchange(ref _conversationOperationActive, 0);
             }
         }

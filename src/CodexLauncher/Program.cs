@@ -193,6 +193,7 @@ namespace CodexLauncher
         public int DebugPort = 9230;
         public bool RememberPassword = true;
         public double QuotaPerUnit = 500000.0;
+        public string ApiProfilesJson = "";
     }
 
     internal sealed class SessionState

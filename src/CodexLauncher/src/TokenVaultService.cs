@@ -7,6 +7,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace CodexLauncher
@@ -225,6 +226,11 @@ namespace CodexLauncher
         _state.RetiredProfileNeedsReplacement = false;
         SaveState();
       }
+    }
+
+    public Task SwitchAsync(string profileId)
+    {
+      return Task.Run(() => SelectProfile(profileId));
     }
 
     public void ValidateProfileSelection(string profileId)

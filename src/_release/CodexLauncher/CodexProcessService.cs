@@ -55,6 +55,12 @@ namespace CodexLauncher
                 out uint processId);
         }
 
+        [ComImport]
+        [Guid("45BA127D-10A8-46EA-8AB7-56EA9078943C")]
+        private class ApplicationActivationManager
+        {
+        }
+
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct ProcessEntry
         {
@@ -223,6 +229,11 @@ throw 'ChatGPT/Codex is not installed.'
                 throw new InvalidOperationException("无法确认 Codex Desktop 安装位置，已中止恢复以保护对话数据。", ex);
             }
             StopCodex(install, false);
+        }
+
+        public void Stop(string reason)
+        {
+            StopCodex();
         }
 
         public void StopCodex(CodexInstallInfo install, bool fastRestart)

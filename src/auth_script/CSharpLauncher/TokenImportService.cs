@@ -178,6 +178,36 @@ namespace CodexLauncher
             _log(replaceAll ? "API 令牌已清空并重新加密保存。" : "API 令牌已加密保存。", "ok");
         }
 
+        public async Task<ApiImportResult> ImportApiAsync(string json)
+        {
+            try
+            {
+                await ImportAsync(false).ConfigureAwait(false);
+                return new ApiImportResult { Ok = true, Imported = TokenTargets.Length, Message = "API 令牌已加密保存。", AccountBalanceText = _account.State.BalanceText };
+            }
+            catch (Exception ex)
+            {
+                return new ApiImportResult { Message = PublicMessageSanitizer.ToChinese(ex.Message) };
+            }
+        }
+
+        public void RecoverTokenFromPaymentOrder(string orderNo, string tokenKey)
+        {
+            try
+            {
+                string baseUrl = (_account.State.BaseUrl ?? "").TrimEnd('/');
+                var token = new Dictionary<string, object>();
+                token["name"] = "ORDER-" + (orderNo ?? "").Trim();
+                token["key"] = NormalizeApiKey(tokenKey);
+                _vault.UpsertManagedProfiles(new List<Dictionary<string, object>> { token }, baseUrl + "/v1");
+                _log("已从充值订单 " + orderNo + " 找回 API 令牌。", "ok");
+            }
+            catch (Exception ex)
+            {
+                _log("找回订单令牌失败: " + PublicMessageSanitizer.ToChinese(ex.Message), "error");
+            }
+        }
+
         private async Task<List<Dictionary<string, object>>> ListAllTokensAsync()
         {
             var items = new List<Dictionary<string, object>>();
@@ -298,5 +328,13 @@ namespace CodexLauncher
             new string[] { "GPT-PRO-3", "B丨GPT-Pro-3" },
             new string[] { "GPT-PRO-4", "B丨GPT-Pro-4" }
         };
+    }
+
+    internal sealed class ApiImportResult
+    {
+        public bool Ok;
+        public int Imported;
+        public string Message = "";
+        public string AccountBalanceText = "";
     }
 }

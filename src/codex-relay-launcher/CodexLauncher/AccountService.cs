@@ -469,6 +469,65 @@ namespace CodexLauncher
             };
         }
 
+        public async Task<TopupCalculation> CalculateAmountAsync(decimal amount, string method)
+        {
+            int units = (int)Math.Truncate(amount);
+            string text = await CalculateTopupAmountAsync(units).ConfigureAwait(false);
+            decimal total = Decimal.Parse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture);
+            Dictionary<string, object> discounts = GetDictionary(await GetTopupInfoAsync().ConfigureAwait(false), "discount");
+            double discount = 1.0;
+            if (discounts != null && discounts.ContainsKey(units.ToString()))
+            {
+                try { discount = Convert.ToDouble(discounts[units.ToString()], System.Globalization.CultureInfo.InvariantCulture); } catch { discount = 1.0; }
+            }
+            if (discount <= 0 || discount > 1) discount = 1.0;
+            return new TopupCalculation
+            {
+                method = method ?? "",
+                amount = units,
+                total = total,
+                settlement = total,
+                original = Math.Round(total / (decimal)discount, 2),
+                discount = discount
+            };
+        }
+
+        public async Task<TopupPayment> CreatePaymentAsync(decimal amount, int channel, string method, string channelCode)
+        {
+            Dictionary<string, object> created = await CreateTopupCheckoutAsync((int)Math.Truncate(amount), method).ConfigureAwait(false);
+            Dictionary<string, object> fields = (Dictionary<string, object>)created["fields"];
+            string payUrl = BuildCheckoutUrl(Convert.ToString(created["url"]), fields);
+            string money = GetString(fields, "money") ?? "";
+            decimal total;
+            Decimal.TryParse(money, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out total);
+            return new TopupPayment
+            {
+                DisplayOrderNo = GetString(fields, "out_trade_no") ?? "",
+                PaymentChannel = channel,
+                Amount = Math.Truncate(amount).ToString("0", System.Globalization.CultureInfo.InvariantCulture),
+                Total = money,
+                Settlement = money,
+                Status = "UNPAID",
+                PricingCents = (long)(Math.Truncate(amount) * 100),
+                PricingCurrency = "USD",
+                PaymentCents = (long)(total * 100),
+                PaymentCurrency = "CNY",
+                TokenPaymentUrl = payUrl,
+                QrCodeText = payUrl,
+                PaymentParams = fields
+            };
+        }
+
+        internal static string BuildCheckoutUrl(string url, Dictionary<string, object> fields)
+        {
+            List<string> query = new List<string>();
+            foreach (KeyValuePair<string, object> field in fields)
+            {
+                query.Add(Uri.EscapeDataString(field.Key) + "=" + Uri.EscapeDataString(Convert.ToString(field.Value, System.Globalization.CultureInfo.InvariantCulture) ?? ""));
+            }
+            return url + (url.Contains("?") ? "&" : "?") + String.Join("&", query.ToArray());
+        }
+
         private async Task<Dictionary<string, object>> SendTopupJsonAsync(string relativePath, object body)
         {
             EnsureLoggedIn();
@@ -542,7 +601,7 @@ namespace CodexLauncher
                     return Tuple.Create(statusCode, text);
                 }
             }
-            throw new InvalidOperationException("登录会话已过期，请重新登录。");
+            throw new AccountSessionExpiredException("登录会话已过期，请重新登录。");
         }
 
         private async Task EnsureFreshAccessTokenAsync(bool force)
@@ -574,7 +633,7 @@ namespace CodexLauncher
                         Dictionary<string, object> envelope = ParseHttpEnvelope(text, (int)resp.StatusCode, "登录会话已过期，请重新登录。");
                         if (!resp.IsSuccessStatusCode || !GetBool(envelope, "success"))
                         {
-                            throw new InvalidOperationException(ApiFailureMessage(envelope, (int)resp.StatusCode, "登录会话已过期，请重新登录。"));
+                            throw new AccountAuthRequiredException(ApiFailureMessage(envelope, (int)resp.StatusCode, "登录会话已过期，请重新登录。"));
                         }
                         Dictionary<string, object> data = GetDictionary(envelope, "data");
                         string accessToken = GetString(data, "access_token") ?? GetString(data, "accessToken");
@@ -961,5 +1020,46 @@ namespace CodexLauncher
             if (d == null || !d.ContainsKey(key) || d[key] == null) return 0;
             try { return Convert.ToInt64(d[key]); } catch { return 0; }
         }
+    }
+
+    internal sealed class TopupCalculation
+    {
+        public string method = "";
+        public decimal amount;
+        public decimal total;
+        public decimal settlement;
+        public decimal original;
+        public double discount = 1.0;
+    }
+
+    internal sealed class TopupPayment
+    {
+        public string DisplayOrderNo = "";
+        public int PaymentChannel;
+        public string Amount = "";
+        public string Total = "";
+        public string Settlement = "";
+        public string Status = "";
+        public string ExpireTime = "";
+        public int RefreshAfterSec;
+        public bool AutoPaySupported;
+        public string QrCodeImage = "";
+        public string QrCodeText = "";
+        public string TokenPaymentUrl = "";
+        public long PricingCents;
+        public string PricingCurrency = "";
+        public long PaymentCents;
+        public string PaymentCurrency = "";
+        public Dictionary<string, object> PaymentParams;
+    }
+
+    internal sealed class AccountSessionExpiredException : InvalidOperationException
+    {
+        public AccountSessionExpiredException(string message) : base(message) { }
+    }
+
+    internal sealed class AccountAuthRequiredException : InvalidOperationException
+    {
+        public AccountAuthRequiredException(string message) : base(message) { }
     }
 }

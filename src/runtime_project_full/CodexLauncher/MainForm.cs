@@ -61,7 +61,7 @@ namespace CodexLauncher
                             PostStatus("令牌已切换");
                             PostLog("令牌配置已更新，正在重新打开 Codex。", "ok");
                             PostToast("令牌已切换，正在重新打开 Codex", false);
-                            await DoStartCodexAsync(payload, true, operationLease, true, install).ConfigureAwait(false);
+                            await HandleLaunchCodexAsync(true, operationLease, true, install).ConfigureAwait(false);
                         }
                     }
                 }
@@ -75,7 +75,38 @@ namespace CodexLauncher
             }).ConfigureAwait(false);
         }
 
-        private async Task HandleImportApiAsync()
+        private async Task DoSetOfficialModeAsync(Dictionary<string, object> payload)
+        {
+            await Task.Run(async () =>
+            {
+                try
+                {
+                    using (var operationLease = _conversationHistory.AcquireExclusiveOperation())
+                    {
+                        bool enabled = ReadBool(payload, "enabled", true);
+                        _tokenVault.ValidateOfficialMode(enabled);
+                        PostStatus(enabled ? "正在切换官方登录…" : "正在切换 API 模式…");
+                        var install = await Task.Run(() => _codex.FindInstall()).ConfigureAwait(false);
+                        await _injector.StopAsync().ConfigureAwait(false);
+                        await Task.Run(() => _codex.StopCodex(install, true)).ConfigureAwait(false);
+                        _tokenVault.SetOfficialMode(enabled);
+                        RefreshRoutesUi(true);
+                        PostStatus(enabled ? "已切换官方登录" : "已切换 API 模式");
+                        PostLog(enabled ? "已切换到官方登录模式，正在重新打开 Codex。" : "已切换回 API 令牌，正在重新打开 Codex。", "ok");
+                        await HandleLaunchCodexAsync(true, operationLease, true, install).ConfigureAwait(false);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    PostStatus("切换失败");
+                    PostToast(ex.Message, true);
+                    PostLog("切换登录模式失败: " + ex.Message, "error");
+                    try { RefreshRoutesUi(true); } catch { }
+                }
+            }).ConfigureAwait(false);
+        }
+
+        private async Task HandleImportApiAsync(bool replaceAll = false)
         {
             try
             {
@@ -83,7 +114,7 @@ namespace CodexLauncher
                 PostProgress("导入 API", 10, "读取账号令牌…", true, false, false);
                 PostStatus("正在导入 API…");
                 PostLog("开始导入 8 个 API 令牌…", "info");
-                await _tokenImport.ImportAsync(false).ConfigureAwait(false);
+                await _tokenImport.ImportAsync(replaceAll).ConfigureAwait(false);
                 PostProgress("导入 API 完成", 100, "", false, true, false);
                 PostStep("import-api", "success");
                 PostStatus("导入完成");

@@ -222,18 +222,18 @@ namespace CodexLauncher
                 case "open-codex-config": OpenCodexConfig(); break;
                 case "open-backup-folder": OpenConversationBackupFolder(); break;
                 case "backup-conversations": FireAndForget(DoBackupConversationsAsync()); break;
-                case "restore-conversations": FireAndForget(DoRestoreConversationsAsync(payload)); break;
-                case "repair-conversation-sidebar": FireAndForget(DoRepairConversationSidebarAsync(payload)); break;
-                case "import-api": FireAndForget(RunLauncherOperationAsync("import-api", () => DoImportApiAsync())); break;
-                case "select-route": FireAndForget(RunLauncherOperationAsync("select-route", () => DoSelectRouteAsync(payload))); break;
+                case "restore-conversations": FireAndForget(RestoreLatestConversationAsync(payload)); break;
+                case "repair-conversation-sidebar": FireAndForget(RepairSidebarConversationAsync(payload)); break;
+                case "import-api": FireAndForget(RunLauncherOperationAsync("import-api", () => HandleImportApiAsync())); break;
+                case "select-route": FireAndForget(RunLauncherOperationAsync("select-route", () => HandleSwitchToken(payload))); break;
                 case "set-official-mode": FireAndForget(RunLauncherOperationAsync("set-official-mode", () => DoSetOfficialModeAsync(payload))); break;
-                case "import-ccswitch-profiles": FireAndForget(RunLauncherOperationAsync("import-ccswitch-profiles", () => DoImportCcSwitchProfilesAsync())); break;
-                case "reset-api-profiles": FireAndForget(RunLauncherOperationAsync("reset-api-profiles", () => DoResetApiProfilesAsync(payload))); break;
+                case "import-ccswitch-profiles": FireAndForget(RunLauncherOperationAsync("import-ccswitch-profiles", () => Task.Run(() => ImportTokensFromCcSwitch()))); break;
+                case "reset-api-profiles": FireAndForget(RunLauncherOperationAsync("reset-api-profiles", () => HandleImportApiAsync(true))); break;
                 case "install-online": FireAndForget(DoInstallCodexOnlineAsync()); break;
-                case "install-offline": FireAndForget(DoInstallCodexOfflineAsync()); break;
-                case "start-codex": FireAndForget(RunLauncherOperationAsync("start-codex", () => DoStartCodexAsync(payload))); break;
-                case "restart-codex": FireAndForget(RunLauncherOperationAsync("restart-codex", () => DoStartCodexAsync(payload, true))); break;
-                case "stop-inject": FireAndForget(RunLauncherOperationAsync("stop-inject", () => DoStopInjectAsync())); break;
+                case "install-offline": FireAndForget(Task.Run(() => OfflineInstallCodex())); break;
+                case "start-codex": FireAndForget(RunLauncherOperationAsync("start-codex", () => HandleLaunchCodexAsync(false))); break;
+                case "restart-codex": FireAndForget(RunLauncherOperationAsync("restart-codex", () => HandleLaunchCodexAsync(true))); break;
+                case "stop-inject": FireAndForget(RunLauncherOperationAsync("stop-inject", () => HandleDisconnectAsync())); break;
                 case "clear-logs": break;
             }
         }
@@ -316,7 +316,7 @@ namespace CodexLauncher
             _settings.Username = username;
             _settings.RememberPassword = ReadBool(payload, "remember", _settings.RememberPassword);
             ClampSettings(); SaveSettings();
-            await _account.RegisterAsync(username, password, email.Trim(), code.Trim()).ConfigureAwait(false);
+            await _account.RegisterAsync(_settings.BaseUrl, username, password, email.Trim(), code.Trim(), "").ConfigureAwait(false);
             PostLog("注册成功，绑定邮箱: " + email.Trim(), "ok");
             await DoRefreshBalanceAsync(false).ConfigureAwait(false);
         }
@@ -327,7 +327,7 @@ namespace CodexLauncher
             string email = Convert.ToString(payload != null && payload.ContainsKey("email") ? payload["email"] : "");
             _settings.BaseUrl = baseUrl.TrimEnd('/');
             ClampSettings(); SaveSettings();
-            await _account.SendCodeAsync(email.Trim()).ConfigureAwait(false);
+            await _account.SendEmailCodeAsync(_settings.BaseUrl, email.Trim()).ConfigureAwait(false);
             PostToast("验证码已发送，请查收邮箱。", false);
             PostLog("验证码已发送到: " + email.Trim(), "ok");
         }
@@ -351,7 +351,7 @@ namespace CodexLauncher
             }
             ClampSettings();
             SaveSettings();
-            await _account.LoginAsync(username, password).ConfigureAwait(false);
+            await _account.LoginAsync(_settings.BaseUrl, username, password).ConfigureAwait(false);
             PostLog("登录成功: " + username, "ok");
             await DoRefreshBalanceAsync(false).ConfigureAwait(false);
         }
@@ -628,7 +628,7 @@ namespace CodexLauncher
             PostWeb(new { type = "step", id = id, state = state });
         }
 
-        private void PostProgress(string label, double? percent, string meta, bool indeterminate, bool done, bool error)
+        private void PostProgress(string label, double? percent, string meta, bool indeterminate, bool done = false, bool error = false)
         {
             PostWeb(new
             {
