@@ -55,6 +55,8 @@ namespace CodexLauncher
             };
             _refreshTimer = new Timer();
             _refreshTimer.Tick += delegate { RenderStatus(); };
+            // The window belongs to the UI thread: its handle exists now, so later calls from other threads are marshalled.
+            IntPtr handle = _window.Handle;
         }
 
         public void Show(IWin32Window owner, string orderNo, string amount, string total, string ticket, string notice,

@@ -1,16 +1,16 @@
-/* Stand-in for the Codex desktop app's ChatGPT.exe on Linux: runs Debian's
-   chromium headless on app/codex.html, passing through the --remote-debugging-*
-   arguments so CodexLink can reach it over DevTools. A native ELF program.
+/* Stand-in for the Codex desktop app's ChatGPT.exe on Linux: runs Debian's chromium headless on
+   app/codex.html, passing through the --remote-debugging-* arguments so CodexLink can reach it over
+   DevTools. A native ELF program. Chromium runs detached (outside this process's tree, as Codex's
+   renderer would not leave zombies behind on Windows) under a small sh watcher that ends chromium as
+   soon as this process is gone, however it was ended; this process ends when chromium does.
    Build: gcc -O2 -o stubs/codex-desktop/app/ChatGPT.exe stubs/codex-desktop/app/ChatGPT.c */
 #define _GNU_SOURCE
-#include <errno.h>
 #include <libgen.h>
 #include <limits.h>
 #include <signal.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
-#include <sys/prctl.h>
 #include <sys/wait.h>
 #include <time.h>
 #include <unistd.h>
@@ -18,10 +18,22 @@
 static volatile sig_atomic_t stop_sig;
 static void on_signal(int sig) { stop_sig = sig; }
 
+static int alive(pid_t pid) {                          /* running, not a zombie */
+    char path[64], buf[512];
+    snprintf(path, sizeof path, "/proc/%d/stat", (int)pid);
+    FILE *f = fopen(path, "r");
+    if (!f) return 0;
+    size_t n = fread(buf, 1, sizeof buf - 1, f);
+    fclose(f);
+    buf[n] = 0;
+    char *end = strrchr(buf, ')');
+    return end && end[1] == ' ' && end[2] != 'Z' && end[2] != 'X';
+}
+
 int main(int argc, char **argv) {
     char exe[PATH_MAX], page[PATH_MAX + 16], profile[] = "/tmp/codex-standin-XXXXXX";
     char *args[argc + 16];
-    int n = 0, status = 0;
+    int n = 0, fds[2];
     ssize_t len = readlink("/proc/self/exe", exe, sizeof exe - 1);
     if (len < 0) { perror("readlink /proc/self/exe"); return 1; }
     exe[len] = 0;
@@ -41,35 +53,35 @@ int main(int argc, char **argv) {
     args[n++] = page;
     args[n] = NULL;
 
-    struct sigaction sa = { .sa_handler = on_signal };   /* no SA_RESTART: waitpid gets EINTR */
+    struct sigaction sa = { .sa_handler = on_signal };
     sigaction(SIGTERM, &sa, NULL);
     sigaction(SIGINT, &sa, NULL);
-    pid_t parent = getpid(), child = fork();
-    if (child < 0) { perror("fork"); return 1; }
-    if (child == 0) {
-        prctl(PR_SET_PDEATHSIG, SIGTERM);
-        if (getppid() != parent) _exit(1);             /* parent already gone */
-        setpgid(0, 0);
-        signal(SIGTERM, SIG_DFL); signal(SIGINT, SIG_DFL);
-        execv(args[0], args);
-        perror(args[0]);
+    if (pipe(fds) < 0) { perror("pipe"); return 1; }
+    pid_t self = getpid(), first = fork();
+    if (first < 0) { perror("fork"); return 1; }
+    if (first == 0) {                                  /* detach: the watcher's parent becomes init */
+        setsid();
+        if (fork() != 0) _exit(0);
+        pid_t browser = fork();
+        if (browser == 0) {
+            setpgid(0, 0);
+            execv(args[0], args);
+            perror(args[0]);
+            _exit(127);
+        }
+        if (write(fds[1], &browser, sizeof browser) != sizeof browser) _exit(1);
+        char script[PATH_MAX + 256];
+        snprintf(script, sizeof script,
+                 "while kill -0 %d 2>/dev/null && kill -0 %d 2>/dev/null; do sleep 0.2; done; "
+                 "kill -TERM -%d 2>/dev/null; sleep 1; kill -KILL -%d 2>/dev/null; rm -rf '%s'",
+                 (int)self, (int)browser, (int)browser, (int)browser, profile);
+        execl("/bin/sh", "sh", "-c", script, (char *)NULL);
         _exit(127);
     }
-    setpgid(child, child);                             /* same as the child does; avoids a race */
-    for (;;) {
-        if (stop_sig) {                                /* SIGTERM/SIGINT: end the chromium group */
-            kill(-child, SIGTERM);
-            for (int i = 0; i < 50 && waitpid(child, &status, WNOHANG) == 0; i++)
-                nanosleep(&(struct timespec){ 0, 100000000 }, NULL);
-            kill(-child, SIGKILL);
-            waitpid(child, &status, WNOHANG);
-            break;
-        }
-        if (waitpid(child, &status, 0) == child) break;
-        if (errno != EINTR) { perror("waitpid"); break; }
-    }
-    if (fork() == 0) { execlp("rm", "rm", "-rf", profile, (char *)NULL); _exit(127); }
-    wait(NULL);
-    if (stop_sig) return 128 + stop_sig;
-    return WIFEXITED(status) ? WEXITSTATUS(status) : 128 + WTERMSIG(status);
+    waitpid(first, NULL, 0);
+    pid_t browser = 0;
+    if (read(fds[0], &browser, sizeof browser) != sizeof browser) { perror("start chromium"); return 1; }
+    while (!stop_sig && alive(browser))
+        nanosleep(&(struct timespec){ 0, 200000000 }, NULL);
+    return stop_sig ? 128 + stop_sig : 0;
 }
