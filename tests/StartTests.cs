@@ -18,5 +18,20 @@ namespace CodexLauncher.Tests
                 launcher.WaitFor(mark, "routes");
             }
         }
+
+        [Fact]
+        public void WindowCloseHidesToTrayAndTheTrayShowsItAgain()
+        {
+            TestEnv.FreshAppData();
+            using (var launcher = new Launcher())
+            {
+                launcher.Send(new { action = "window-close" });
+                launcher.Mark();
+                Assert.False(launcher.Form.Visible);
+                Assert.False(launcher.Form.IsDisposed);
+                launcher.Form.ShowFromTray();
+                Assert.True(launcher.Form.Visible);
+            }
+        }
     }
 }

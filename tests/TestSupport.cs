@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.WebSockets;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -45,9 +48,73 @@ namespace CodexLauncher.Tests
             Run("powershell.exe", "-NoProfile -Command \"Add-AppxPackage -Path '" + Path.Combine(RepoRoot, "stubs", "codex-desktop") + "'\"");
         }
 
+        public static void KillCodexStandIns()
+        {
+            foreach (var p in Process.GetProcessesByName("ChatGPT"))
+            {
+                try { p.Kill(); p.WaitForExit(5000); } catch { }
+                p.Dispose();
+            }
+        }
+
         public static void UnregisterCodexStandIn()
         {
             Run("powershell.exe", "-NoProfile -Command \"Get-AppxPackage -Name OpenAI.Codex | ForEach-Object { Remove-AppxPackage -Package $_.PackageFullName }\"");
+        }
+    }
+
+    // The Codex stand-in's page, read over its DevTools port.
+    internal static class DevTools
+    {
+        public static int CurrentPort()
+        {
+            var settings = (Dictionary<string, object>)TestEnv.Json.DeserializeObject(File.ReadAllText(AppPaths.SettingsPath));
+            return Convert.ToInt32(settings["DebugPort"]);
+        }
+
+        public static string Evaluate(int port, string expression)
+        {
+            string list;
+            using (var web = new WebClient()) list = web.DownloadString("http://127.0.0.1:" + port + "/json");
+            var page = ((object[])TestEnv.Json.DeserializeObject(list)).Cast<Dictionary<string, object>>().First(t => (string)t["type"] == "page");
+            using (var socket = new ClientWebSocket())
+            {
+                socket.ConnectAsync(new Uri((string)page["webSocketDebuggerUrl"]), CancellationToken.None).Wait();
+                var request = TestEnv.Json.Serialize(new { id = 1, method = "Runtime.evaluate", @params = new { expression = expression, returnByValue = true } });
+                socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(request)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                var buffer = new byte[65536];
+                while (true)
+                {
+                    var text = new StringBuilder();
+                    WebSocketReceiveResult received;
+                    do
+                    {
+                        received = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).Result;
+                        text.Append(Encoding.UTF8.GetString(buffer, 0, received.Count));
+                    }
+                    while (!received.EndOfMessage);
+                    var reply = (Dictionary<string, object>)TestEnv.Json.DeserializeObject(text.ToString());
+                    if (reply.ContainsKey("id") && Convert.ToInt32(reply["id"]) == 1)
+                    {
+                        var result = (Dictionary<string, object>)((Dictionary<string, object>)reply["result"])["result"];
+                        return result.ContainsKey("value") ? Convert.ToString(result["value"]) : "";
+                    }
+                }
+            }
+        }
+
+        public static string WaitForText(int port, string expression, string expected, int timeoutMs = 30000)
+        {
+            var clock = Stopwatch.StartNew();
+            string last = "";
+            while (clock.ElapsedMilliseconds < timeoutMs)
+            {
+                try { last = Evaluate(port, expression); } catch { }
+                if (last.Contains(expected)) return last;
+                Application.DoEvents();
+                Thread.Sleep(200);
+            }
+            throw new TimeoutException("page text never held '" + expected + "': " + last);
         }
     }
 
@@ -58,9 +125,9 @@ namespace CodexLauncher.Tests
         private readonly List<string> _lines = new List<string>();
         public readonly string BaseUrl;
 
-        public Relay(string extraArgs = "")
+        public Relay(string extraArgs = "", int port = 0)
         {
-            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(TestEnv.RepoRoot, "stubs", "relay_server.py") + "\" --host 127.0.0.2 --port 0 " + extraArgs)
+            var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(TestEnv.RepoRoot, "stubs", "relay_server.py") + "\" --host 127.0.0.2 --port " + port + " " + extraArgs)
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -68,8 +135,20 @@ namespace CodexLauncher.Tests
             _process = Process.Start(psi);
             _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
             _process.BeginOutputReadLine();
-            var port = WaitForLine(@"listening on 127\.0\.0\.2:(\d+)");
-            BaseUrl = "http://127.0.0.2:" + port;
+            Port = int.Parse(WaitForLine(@"listening on 127\.0\.0\.2:(\d+)"));
+            BaseUrl = "http://127.0.0.2:" + Port;
+        }
+
+        public readonly int Port;
+
+        public string Post(string path, string bearer, object body)
+        {
+            using (var web = new WebClient { Encoding = Encoding.UTF8 })
+            {
+                web.Headers[HttpRequestHeader.ContentType] = "application/json";
+                web.Headers[HttpRequestHeader.Authorization] = "Bearer " + bearer;
+                return web.UploadString(BaseUrl + path, TestEnv.Json.Serialize(body));
+            }
         }
 
         public string WaitForLine(string pattern)
@@ -148,6 +227,18 @@ namespace CodexLauncher.Tests
         public Dictionary<string, object> WaitForToast(int since, string text, int timeoutMs = 30000)
         {
             return WaitFor(since, "toast", m => ((string)m["message"]).Contains(text), timeoutMs);
+        }
+
+        public Dictionary<string, object> Login(Relay relay, string username = "alice", string password = "password123")
+        {
+            var mark = Send(new { action = "login", baseUrl = relay.BaseUrl, username = username, password = password, remember = true });
+            return WaitFor(mark, "balance", m => (bool)m["loggedIn"]);
+        }
+
+        public void ImportApi()
+        {
+            var mark = Send(new { action = "import-api" });
+            WaitForToast(mark, "API 已加密保存到 CodexLink");
         }
 
         public void Dispose()

@@ -48,7 +48,7 @@ namespace Microsoft.Web.WebView2.Core
 
         public CoreWebView2Settings Settings { get; private set; }
         public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
-        public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+        public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested { add { } remove { } }
 
         public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) { }
         public void Navigate(string uri) { }
