@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace CodexLauncher.Tests
@@ -32,6 +35,36 @@ namespace CodexLauncher.Tests
                 launcher.Form.ShowFromTray();
                 Assert.True(launcher.Form.Visible);
             }
+        }
+
+        [Fact]
+        public void OpenActionsHandTheirTargetsToTheShell()
+        {
+            TestEnv.FreshAppData();
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "xdg-" + Guid.NewGuid().ToString("N"))).FullName;
+            var opened = Path.Combine(dir, "opened.txt");
+            File.WriteAllText(Path.Combine(dir, "xdg-open"), "#!/bin/sh\necho \"$1\" >> '" + opened + "'\n");
+            TestEnv.Run("chmod", "+x \"" + Path.Combine(dir, "xdg-open") + "\"");
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try
+            {
+                using (var launcher = new Launcher())
+                {
+                    foreach (var action in new[] { "open-codex-root", "open-backup-folder", "open-site", "download-update" })
+                    {
+                        launcher.Send(new { action = action });
+                    }
+                    var clock = System.Diagnostics.Stopwatch.StartNew();
+                    while ((!File.Exists(opened) || File.ReadAllLines(opened).Length < 4) && clock.ElapsedMilliseconds < 10000) System.Threading.Thread.Sleep(50);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+            var expected = new[] { TestEnv.CodexHome, Path.Combine(TestEnv.CodexHome, "codexlink-backups"), "https://api.relay.example", "https://studio.prinenor.top" };
+            Assert.Equal(expected.OrderBy(line => line), File.ReadAllLines(opened).OrderBy(line => line));
         }
     }
 }

@@ -196,9 +196,9 @@ namespace CodexLauncher.Tests
             return _posted.Items.Count;
         }
 
-        public int Send(object message)
+        public int Send(object message, bool pump = true)
         {
-            var mark = Mark();
+            var mark = pump ? Mark() : _posted.Items.Count;
             _view.CoreWebView2.ReceiveFromPage(TestEnv.Json.Serialize(message));
             return mark;
         }
