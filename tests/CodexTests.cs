@@ -81,9 +81,8 @@ namespace CodexLauncher.Tests
                 try
                 {
                     launcher.Login(relay);
-                    var mark = launcher.Send(new { action = "import-api" });
-                    var routes = launcher.WaitFor(mark, "routes", m => ((object[])m["profiles"]).Length == 8);
-                    mark = launcher.Send(new { action = "select-route", profileId = ((Dictionary<string, object>)((object[])routes["routes"])[0])["id"] });
+                    var routes = launcher.ImportApi();
+                    var mark = launcher.Send(new { action = "select-route", profileId = ((Dictionary<string, object>)((object[])routes["routes"])[0])["id"] });
                     launcher.WaitForToast(mark, "Codex 已启动并完成注入", 60000);
                     int port = DevTools.CurrentPort();
                     DevTools.WaitForText(port, PanelText, "余额 $5.00");

@@ -235,10 +235,11 @@ namespace CodexLauncher.Tests
             return WaitFor(mark, "balance", m => (bool)m["loggedIn"]);
         }
 
-        public void ImportApi()
+        public Dictionary<string, object> ImportApi()
         {
             var mark = Send(new { action = "import-api" });
             WaitForToast(mark, "API 已加密保存到 CodexLink");
+            return WaitFor(mark, "routes", m => ((object[])m["profiles"]).Length >= 8);
         }
 
         public void Dispose()

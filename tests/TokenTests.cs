@@ -26,9 +26,7 @@ namespace CodexLauncher.Tests
             using (var launcher = new Launcher())
             {
                 launcher.Login(relay);
-                var mark = launcher.Send(new { action = "import-api" });
-                launcher.WaitForToast(mark, "API 已加密保存到 CodexLink");
-                var routes = launcher.WaitFor(mark, "routes");
+                var routes = launcher.ImportApi();
                 Assert.Equal(new[] { "GPT-PLUS-1", "GPT-PLUS-2", "GPT-PLUS-3", "GPT-PLUS-4", "GPT-PRO-1", "GPT-PRO-2", "GPT-PRO-3", "GPT-PRO-4" }, RouteNames(routes));
             }
         }
@@ -45,10 +43,8 @@ namespace CodexLauncher.Tests
                 try
                 {
                     launcher.Login(relay);
-                    var mark = launcher.Send(new { action = "import-api" });
-                    var routes = launcher.WaitFor(mark, "routes", m => ((object[])m["profiles"]).Length == 8);
-
-                    mark = launcher.Send(new { action = "select-route", profileId = RouteId(routes, "GPT-PRO-1") });
+                    var routes = launcher.ImportApi();
+                    var mark = launcher.Send(new { action = "select-route", profileId = RouteId(routes, "GPT-PRO-1") });
                     launcher.WaitForToast(mark, "Codex 已启动并完成注入", 60000);
                     Assert.Contains("name = \"GPT-PRO-1\"", File.ReadAllText(config));
                     Assert.Contains("base_url = \"" + relay.BaseUrl + "/v1\"", File.ReadAllText(config));
