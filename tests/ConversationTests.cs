@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CodexLauncher.Tests
@@ -63,11 +64,11 @@ namespace CodexLauncher.Tests
         }
 
         [Fact]
-        public void RestoreMergesMissingThreadsAndFilesWithoutOverwritingAndAlignsTheProvider()
+        public async Task RestoreMergesMissingThreadsAndFilesWithoutOverwritingAndAlignsTheProvider()
         {
             var root = CreateCodexHome(Path.Combine(Path.GetTempPath(), "codex-restore-" + Guid.NewGuid().ToString("N")));
             var history = new ConversationHistoryService(root, "1.7");
-            history.BackupAsync(null, CancellationToken.None, null).Wait();
+            await history.BackupAsync(null, CancellationToken.None, null);
 
             SqliteNative.Exec(Path.Combine(root, "state_5.sqlite"), "DELETE FROM threads WHERE id LIKE '%2'; UPDATE threads SET title='renamed here' WHERE id LIKE '%3';");
             var first = Directory.GetFiles(root, "rollout-*1.jsonl", SearchOption.AllDirectories).Single();
@@ -79,7 +80,7 @@ namespace CodexLauncher.Tests
             using (var lease = history.AcquireExclusiveOperation())
             {
                 Assert.Throws<InvalidOperationException>(() => history.AcquireExclusiveOperation());
-                result = history.RestoreLatestAndRepairAsync(null, CancellationToken.None, lease).Result;
+                result = await history.RestoreLatestAndRepairAsync(null, CancellationToken.None, lease);
             }
             Assert.True(result.UsedBackup);
             Assert.Equal(1, result.InsertedThreads);
@@ -94,12 +95,12 @@ namespace CodexLauncher.Tests
         }
 
         [Fact]
-        public void SidebarRepairGivesAnOrphanRolloutARowAndItsProjectGrouping()
+        public async Task SidebarRepairGivesAnOrphanRolloutARowAndItsProjectGrouping()
         {
             var root = CreateCodexHome(Path.Combine(Path.GetTempPath(), "codex-repair-" + Guid.NewGuid().ToString("N")));
             AddRollout(root, 4, false);
             var history = new ConversationHistoryService(root, "1.7");
-            var result = history.RepairSidebarFromLocalAsync(null, CancellationToken.None, null).Result;
+            var result = await history.RepairSidebarFromLocalAsync(null, CancellationToken.None, null);
             Assert.Equal(4, result.LocalThreadsFound);
             Assert.Equal(1, result.CatalogRowsRepaired);
             Assert.True(result.CatalogReset);
@@ -110,10 +111,10 @@ namespace CodexLauncher.Tests
         }
 
         [Fact]
-        public void RestoreWithoutABackupRepairsFromLocalOnly()
+        public async Task RestoreWithoutABackupRepairsFromLocalOnly()
         {
             var root = CreateCodexHome(Path.Combine(Path.GetTempPath(), "codex-nobackup-" + Guid.NewGuid().ToString("N")));
-            var result = new ConversationHistoryService(root, "1.7").RestoreLatestAndRepairAsync(null, CancellationToken.None, null).Result;
+            var result = await new ConversationHistoryService(root, "1.7").RestoreLatestAndRepairAsync(null, CancellationToken.None, null);
             Assert.False(result.UsedBackup);
             Assert.Equal(3, result.LocalThreadsFound);
             Assert.False(Directory.Exists(Path.Combine(root, "codexlink-backups")));
