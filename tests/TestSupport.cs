@@ -244,6 +244,9 @@ namespace CodexLauncher.Tests
 
         public void Dispose()
         {
+            // A disposed form's injector would otherwise keep reconnecting to the next test's Codex.
+            var mark = Send(new { action = "stop-inject" });
+            WaitFor(mark, "status", m => (string)m["status"] == "已断开注入");
             Form.Dispose();
             Application.DoEvents();
         }
