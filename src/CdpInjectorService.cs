@@ -102,8 +102,8 @@ namespace CodexLauncher
             if (cts != null)
             {
                 cts.Cancel();
-                await loop.ConfigureAwait(false);
-                cts.Dispose();
+                // Mono's ClientWebSocket does not always end a pending connect or receive on cancel/abort; don't wait on it forever.
+                await Task.WhenAny(loop, Task.Delay(5000)).ConfigureAwait(false);
             }
             SetStatus(_connectedThisRun ? "已断开" : "未连接");
         }
@@ -205,7 +205,7 @@ namespace CodexLauncher
                         {
                             using (CancellationTokenSource closeTimeout = new CancellationTokenSource(2000))
                             {
-                                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", closeTimeout.Token).ConfigureAwait(false);
+                                await Task.WhenAny(socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", closeTimeout.Token), Task.Delay(2000)).ConfigureAwait(false);
                             }
                             await Task.WhenAny(reader, Task.Delay(2000)).ConfigureAwait(false);
                         }
@@ -214,7 +214,7 @@ namespace CodexLauncher
                         }
                     }
                     socket.Abort();
-                    await reader.ConfigureAwait(false);
+                    await Task.WhenAny(reader, Task.Delay(2000)).ConfigureAwait(false);
                 }
             }
 
