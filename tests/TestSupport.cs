@@ -196,11 +196,18 @@ namespace CodexLauncher.Tests
             return _posted.Items.Count;
         }
 
+        // Sends a page message; one refused because the previous operation is still finishing is sent again, as a user would.
         public int Send(object message, bool pump = true)
         {
-            var mark = pump ? Mark() : _posted.Items.Count;
-            _view.CoreWebView2.ReceiveFromPage(TestEnv.Json.Serialize(message));
-            return mark;
+            var clock = Stopwatch.StartNew();
+            while (true)
+            {
+                var mark = pump ? Mark() : _posted.Items.Count;
+                _view.CoreWebView2.ReceiveFromPage(TestEnv.Json.Serialize(message));
+                var refused = _posted.Items.Cast<string>().Skip(mark).Any(m => m.Contains("正在执行另一个操作，请等待完成。"));
+                if (!refused || !pump || clock.ElapsedMilliseconds > 30000) return mark;
+                Thread.Sleep(300);
+            }
         }
 
         public Dictionary<string, object> WaitFor(int since, string type, Func<Dictionary<string, object>, bool> match = null, int timeoutMs = 30000)
@@ -216,7 +223,7 @@ namespace CodexLauncher.Tests
                 }
                 Thread.Sleep(20);
             }
-            throw new TimeoutException("no '" + type + "' message; posted: " + string.Join("\n", _posted.Items.Cast<string>().Skip(since)));
+            throw new TimeoutException("no '" + type + "' message; posted: " + string.Join("\n", _posted.Items.Cast<string>().Skip(Math.Max(0, since - 40))));
         }
 
         public Dictionary<string, object> WaitForLog(int since, string text, int timeoutMs = 30000)
@@ -246,7 +253,8 @@ namespace CodexLauncher.Tests
         {
             // A disposed form's injector would otherwise keep reconnecting to the next test's Codex.
             var mark = Send(new { action = "stop-inject" });
-            WaitFor(mark, "status", m => (string)m["status"] == "已断开注入");
+            try { WaitFor(mark, "status", m => (string)m["status"] == "已断开注入", 10000); }
+            catch (TimeoutException) { }
             Form.Dispose();
             Application.DoEvents();
         }

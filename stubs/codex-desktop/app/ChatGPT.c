@@ -1,7 +1,7 @@
 /* Stand-in for the Codex desktop app's ChatGPT.exe on Linux: runs Debian's chromium headless on
    app/codex.html, passing through the --remote-debugging-* arguments so CodexLink can reach it over
    DevTools. A native ELF program. Chromium runs detached (outside this process's tree, as Codex's
-   renderer would not leave zombies behind on Windows) under a small sh watcher that ends chromium as
+   renderer would not leave zombies behind on Windows) under a small sh watcher that kills chromium as
    soon as this process is gone, however it was ended; this process ends when chromium does.
    Build: gcc -O2 -o stubs/codex-desktop/app/ChatGPT.exe stubs/codex-desktop/app/ChatGPT.c */
 #define _GNU_SOURCE
@@ -72,9 +72,9 @@ int main(int argc, char **argv) {
         if (write(fds[1], &browser, sizeof browser) != sizeof browser) _exit(1);
         char script[PATH_MAX + 256];
         snprintf(script, sizeof script,
-                 "while kill -0 %d 2>/dev/null && kill -0 %d 2>/dev/null; do sleep 0.2; done; "
-                 "kill -TERM -%d 2>/dev/null; sleep 1; kill -KILL -%d 2>/dev/null; rm -rf '%s'",
-                 (int)self, (int)browser, (int)browser, (int)browser, profile);
+                 "while kill -0 %d 2>/dev/null && kill -0 %d 2>/dev/null; do sleep 0.05; done; "
+                 "kill -KILL -%d 2>/dev/null; sleep 1; rm -rf '%s'",
+                 (int)self, (int)browser, (int)browser, profile);
         execl("/bin/sh", "sh", "-c", script, (char *)NULL);
         _exit(127);
     }
