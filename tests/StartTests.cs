@@ -29,11 +29,12 @@ namespace CodexLauncher.Tests
             using (var launcher = new Launcher())
             {
                 launcher.Send(new { action = "window-close" });
-                launcher.Mark();
-                Assert.False(launcher.Form.Visible);
-                Assert.False(launcher.Form.IsDisposed);
-                launcher.Form.ShowFromTray();
-                Assert.True(launcher.Form.Visible);
+                Assert.False(UiThread.Run(() => launcher.Form.Visible || launcher.Form.IsDisposed));
+                Assert.True(UiThread.Run(() =>
+                {
+                    launcher.Form.ShowFromTray();
+                    return launcher.Form.Visible;
+                }));
             }
         }
 

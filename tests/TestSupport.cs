@@ -111,7 +111,6 @@ namespace CodexLauncher.Tests
             {
                 try { last = Evaluate(port, expression); } catch { }
                 if (last.Contains(expected)) return last;
-                Application.DoEvents();
                 Thread.Sleep(200);
             }
             throw new TimeoutException("page text never held '" + expected + "': " + last);
@@ -176,6 +175,35 @@ namespace CodexLauncher.Tests
     }
 
     // MainForm as the program builds it, driven through the WebView2 stand-in: page messages in, posted messages out.
+    // One UI thread with its own message loop for every launcher, as Program.Main runs the form under Application.Run.
+    internal static class UiThread
+    {
+        private static readonly Form Host = Start();
+
+        private static Form Start()
+        {
+            Form host = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                host = new Form();
+                var handle = host.Handle;
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return host;
+        }
+
+        public static T Run<T>(Func<T> work)
+        {
+            return (T)Host.Invoke(work);
+        }
+    }
+
+    // MainForm as the program builds it, driven through the WebView2 stand-in: page messages in, posted messages out.
     internal sealed class Launcher : IDisposable
     {
         public readonly MainForm Form;
@@ -184,28 +212,40 @@ namespace CodexLauncher.Tests
 
         public Launcher()
         {
-            Form = new MainForm();
-            Form.Show();
+            Form = UiThread.Run(() =>
+            {
+                var form = new MainForm();
+                form.Show();
+                return form;
+            });
             _view = Form.Controls.OfType<WebView2>().Single();
             _posted = _view.Controls.OfType<ListBox>().Single();
         }
 
+        private string[] Posted()
+        {
+            return UiThread.Run(() => _posted.Items.Cast<string>().ToArray());
+        }
+
         public int Mark()
         {
-            Application.DoEvents();
-            return _posted.Items.Count;
+            return Posted().Length;
         }
 
         // Sends a page message; one refused because the previous operation is still finishing is sent again, as a user would.
-        public int Send(object message, bool pump = true)
+        public int Send(object message, bool retry = true)
         {
             var clock = Stopwatch.StartNew();
             while (true)
             {
-                var mark = pump ? Mark() : _posted.Items.Count;
-                _view.CoreWebView2.ReceiveFromPage(TestEnv.Json.Serialize(message));
-                var refused = _posted.Items.Cast<string>().Skip(mark).Any(m => m.Contains("正在执行另一个操作，请等待完成。"));
-                if (!refused || !pump || clock.ElapsedMilliseconds > 30000) return mark;
+                var mark = UiThread.Run(() =>
+                {
+                    var count = _posted.Items.Count;
+                    _view.CoreWebView2.ReceiveFromPage(TestEnv.Json.Serialize(message));
+                    return count;
+                });
+                var refused = Posted().Skip(mark).Any(m => m.Contains("正在执行另一个操作，请等待完成。"));
+                if (!refused || !retry || clock.ElapsedMilliseconds > 30000) return mark;
                 Thread.Sleep(300);
             }
         }
@@ -213,17 +253,19 @@ namespace CodexLauncher.Tests
         public Dictionary<string, object> WaitFor(int since, string type, Func<Dictionary<string, object>, bool> match = null, int timeoutMs = 30000)
         {
             var clock = Stopwatch.StartNew();
-            while (clock.ElapsedMilliseconds < timeoutMs)
+            string[] posted;
+            do
             {
-                Application.DoEvents();
-                for (int i = since; i < _posted.Items.Count; i++)
+                posted = Posted();
+                for (int i = since; i < posted.Length; i++)
                 {
-                    var message = (Dictionary<string, object>)TestEnv.Json.DeserializeObject((string)_posted.Items[i]);
+                    var message = (Dictionary<string, object>)TestEnv.Json.DeserializeObject(posted[i]);
                     if ((string)message["type"] == type && (match == null || match(message))) return message;
                 }
                 Thread.Sleep(20);
             }
-            throw new TimeoutException("no '" + type + "' message; posted: " + string.Join("\n", _posted.Items.Cast<string>().Skip(Math.Max(0, since - 40))));
+            while (clock.ElapsedMilliseconds < timeoutMs);
+            throw new TimeoutException("no '" + type + "' message; posted: " + string.Join("\n", posted.Skip(Math.Max(0, since - 40))));
         }
 
         public Dictionary<string, object> WaitForLog(int since, string text, int timeoutMs = 30000)
@@ -255,8 +297,11 @@ namespace CodexLauncher.Tests
             var mark = Send(new { action = "stop-inject" });
             try { WaitFor(mark, "status", m => (string)m["status"] == "已断开注入", 10000); }
             catch (TimeoutException) { }
-            Form.Dispose();
-            Application.DoEvents();
+            UiThread.Run(() =>
+            {
+                Form.Dispose();
+                return 0;
+            });
         }
     }
 }
