@@ -475,10 +475,11 @@ namespace CodexLauncher
             string text = await CalculateTopupAmountAsync(units).ConfigureAwait(false);
             decimal total = Decimal.Parse(text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture);
             Dictionary<string, object> discounts = GetDictionary(await GetTopupInfoAsync().ConfigureAwait(false), "discount");
+            string key = units.ToString(System.Globalization.CultureInfo.InvariantCulture);
             double discount = 1.0;
-            if (discounts != null && discounts.ContainsKey(units.ToString()))
+            if (discounts != null && discounts.ContainsKey(key))
             {
-                try { discount = Convert.ToDouble(discounts[units.ToString()], System.Globalization.CultureInfo.InvariantCulture); } catch { discount = 1.0; }
+                try { discount = Convert.ToDouble(discounts[key], System.Globalization.CultureInfo.InvariantCulture); } catch { discount = 1.0; }
             }
             if (discount <= 0 || discount > 1) discount = 1.0;
             return new TopupCalculation
@@ -494,7 +495,8 @@ namespace CodexLauncher
 
         public async Task<TopupPayment> CreatePaymentAsync(decimal amount, int channel, string method, string channelCode)
         {
-            Dictionary<string, object> created = await CreateTopupCheckoutAsync((int)Math.Truncate(amount), method).ConfigureAwait(false);
+            decimal units = Math.Truncate(amount);
+            Dictionary<string, object> created = await CreateTopupCheckoutAsync((int)units, method).ConfigureAwait(false);
             Dictionary<string, object> fields = (Dictionary<string, object>)created["fields"];
             string payUrl = BuildCheckoutUrl(Convert.ToString(created["url"]), fields);
             string money = GetString(fields, "money") ?? "";
@@ -504,11 +506,11 @@ namespace CodexLauncher
             {
                 DisplayOrderNo = GetString(fields, "out_trade_no") ?? "",
                 PaymentChannel = channel,
-                Amount = Math.Truncate(amount).ToString("0", System.Globalization.CultureInfo.InvariantCulture),
+                Amount = units.ToString("0", System.Globalization.CultureInfo.InvariantCulture),
                 Total = money,
                 Settlement = money,
                 Status = "UNPAID",
-                PricingCents = (long)(Math.Truncate(amount) * 100),
+                PricingCents = (long)(units * 100),
                 PricingCurrency = "USD",
                 PaymentCents = (long)(total * 100),
                 PaymentCurrency = "CNY",
