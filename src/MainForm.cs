@@ -97,7 +97,7 @@ function Get-StoreLinks {
         'Origin' = 'https://store.rg-adguard.net'
         'Referer' = 'https://store.rg-adguard.net/'
     }
-    $html = Invoke-WebRequest -Uri 'https://store.rg-adguard.net/api/GetFiles' -Method Post -Body $body -ContentType 'application/x-www-form-urlencoded' -Headers $headers -UseBasicParsing -TimeoutSec 60
+    $html = Invoke-WebRequest -Uri $(if ($env:CODEXLINK_STORE_API_URL) { $env:CODEXLINK_STORE_API_URL } else { 'https://store.rg-adguard.net/api/GetFiles' }) -Method Post -Body $body -ContentType 'application/x-www-form-urlencoded' -Headers $headers -UseBasicParsing -TimeoutSec 60
     $content = [string]$html.Content
     if ($content -match 'cf-chl|Enable JavaScript and cookies|Just a moment') {
         throw 'store.rg-adguard.net returned a Cloudflare verification page, so the direct link cannot be fetched in the background.'

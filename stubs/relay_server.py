@@ -2,7 +2,8 @@
 # Keeps users, sessions, e-mail codes, API tokens, usage logs and top-up orders in memory (all lost on restart).
 # E-mail verification codes are printed to stdout ("VERIFICATION CODE <email> <code>") instead of being mailed.
 # Top-up orders are created and shown on a fake checkout page, but payments never complete (orders stay UNPAID).
-import argparse, hashlib, html, json, math, re, secrets, string, threading, time
+# Also stands in for the Store link service (store.rg-adguard.net /api/GetFiles): package files made from stubs/.
+import argparse, hashlib, html, io, json, math, os, re, secrets, string, threading, time, zipfile
 from http.cookies import SimpleCookie
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import urlsplit, parse_qs, parse_qsl
@@ -26,6 +27,12 @@ LOCK = threading.Lock()
 S = {"users": {}, "codes": {}, "sessions": {}, "access": {}, "tokens": {}, "logs": [], "orders": {},
      "next_user": 1, "next_token": 1, "next_log": 1}
 OPT = None
+# Store products: id -> package folder; each is offered one major version above its folder's manifest, per arch,
+# with a framework dependency made here (name, version, publisher) of a family the offline installer recognises.
+STORE_PRODUCTS = {"9PLM9XGG6VKS": os.path.join(os.path.dirname(os.path.abspath(__file__)), "codex-desktop")}
+STORE_ARCHES = ("x64", "arm64")
+STORE_DEPENDENCY = ("Microsoft.Services.Store.Engagement", "10.0.23012.0",
+                    "CN=Microsoft Corporation, O=Microsoft Corporation, L=Redmond, S=Washington, C=US")
 
 def now():
     return int(time.time())
@@ -67,6 +74,52 @@ def input_text(body):
         elif isinstance(content, list):
             parts += [c["text"] for c in content if isinstance(c, dict) and isinstance(c.get("text"), str)]
     return "\n".join(p for p in parts if p)
+
+def publisher_id(publisher):  # as Windows: Crockford base32 of the first 8 bytes of SHA-256(UTF-16LE), 13 chars
+    bits = "".join(format(b, "08b") for b in hashlib.sha256(publisher.encode("utf-16-le")).digest()[:8]) + "0"
+    return "".join("0123456789abcdefghjkmnpqrstvwxyz"[int(bits[i:i + 5], 2)] for i in range(0, 65, 5))
+
+def set_attr(tag, name, value):
+    return re.sub(r'\b%s="[^"]*"' % name, '%s="%s"' % (name, html.escape(value)), tag)
+
+def store_files(product):  # {file name: [(path in package, bytes, mode)]} offered for a product id
+    folder = STORE_PRODUCTS.get(product.strip().upper())
+    if not folder:
+        return {}
+    with open(os.path.join(folder, "AppxManifest.xml"), encoding="utf-8") as f:
+        manifest = f.read()
+    identity = re.search(r"<Identity\b[^>]*>", manifest).group(0)
+    name, publisher, version = (html.unescape(re.search(r'\b%s="([^"]*)"' % k, identity).group(1))
+                                for k in ("Name", "Publisher", "Version"))
+    version = ".".join([str(int(version.split(".")[0]) + 1)] + version.split(".")[1:])
+    app = []
+    for d, _, names in os.walk(folder):
+        for n in names:
+            if n != "AppxManifest.xml" and not n.endswith(".c"):
+                with open(os.path.join(d, n), "rb") as f:
+                    rel = os.path.relpath(os.path.join(d, n), folder).replace(os.sep, "/")
+                    app.append((rel, f.read(), os.stat(os.path.join(d, n)).st_mode & 0o777))
+    app += [("app/Codex.exe", data, mode) for rel, data, mode in app if rel == "app/ChatGPT.exe"]
+    dep_name, dep_version, dep_publisher = STORE_DEPENDENCY
+    files = {}
+    for arch in STORE_ARCHES:
+        tag = set_attr(set_attr(identity, "Version", version), "ProcessorArchitecture", arch)
+        files["%s_%s_%s__%s.msix" % (name, version, arch, publisher_id(publisher))] = \
+            [("AppxManifest.xml", manifest.replace(identity, tag).encode(), 0o644)] + app
+        files["%s_%s_%s__%s.appx" % (dep_name, dep_version, arch, publisher_id(dep_publisher))] = \
+            [("AppxManifest.xml", ('<Package xmlns="http://schemas.microsoft.com/appx/manifest/foundation/windows10">'
+              '<Identity Name="%s" Publisher="%s" Version="%s" ProcessorArchitecture="%s"/></Package>'
+              % (dep_name, html.escape(dep_publisher), dep_version, arch)).encode(), 0o644)]
+    return files
+
+def zip_package(entries):  # the same bytes for every request, so HEAD and GET agree on the length
+    buf = io.BytesIO()
+    with zipfile.ZipFile(buf, "w", zipfile.ZIP_DEFLATED) as z:
+        for rel, data, mode in entries:
+            info = zipfile.ZipInfo(rel, date_time=(2026, 1, 1, 0, 0, 0))
+            info.create_system, info.external_attr, info.compress_type = 3, (0o100000 | mode) << 16, zipfile.ZIP_DEFLATED
+            z.writestr(info, data)
+    return buf.getvalue()
 
 class Handler(BaseHTTPRequestHandler):
     server_version = "NewAPIStandIn/1.0"
@@ -120,6 +173,7 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self): self.route("GET")
     def do_POST(self): self.route("POST")
     def do_PUT(self): self.route("PUT")
+    def do_HEAD(self): self.route("HEAD")
 
     def route(self, method):
         u = urlsplit(self.path)
@@ -151,6 +205,11 @@ class Handler(BaseHTTPRequestHandler):
             return self.refresh()
         if m in ("GET", "POST") and path == "/pay/submit.php":
             return self.checkout(q, m)
+        if m == "POST" and path == "/api/GetFiles":
+            return self.store_page(dict(parse_qsl(self.body_raw().decode("utf-8"))).get("url", ""))
+        ms = re.fullmatch(r"/store/([^/]+)/([^/]+)", path)
+        if m in ("GET", "HEAD") and ms:
+            return self.store_file(ms.group(1), ms.group(2), m == "HEAD")
         if not path.startswith("/api/"):
             return self.fail("not found", 404)
         user = self.auth_user()
@@ -364,6 +423,26 @@ class Handler(BaseHTTPRequestHandler):
                   "<h1>收银台 (stand-in)</h1><p>订单号: %s</p><p>商品: TUC%d</p><p>支付方式: %s</p><p>金额: ¥%s</p>"
                   "<p>状态: 未支付 (stand-in: payments never complete)</p></body></html>"
                   % (e(o["out_trade_no"]), o["amount"], e(o["payment_method"]), e(o["money"])))
+
+    # ---- Store link service ----
+    def store_page(self, product):
+        rows = "".join('<tr><td><a href="http://%s:%d/store/%s/%s" rel="noreferrer">%s</a></td></tr>'
+                       % (OPT.host, OPT.port, html.escape(product.strip().upper()), html.escape(n), html.escape(n))
+                       for n in sorted(store_files(product)))
+        self.send(200, "<!doctype html><html><body><table>%s</table>%s</body></html>"
+                  % (rows, "" if rows else "<p>The links were not found</p>"))
+
+    def store_file(self, product, name, head):
+        entries = store_files(product).get(name)
+        if entries is None:
+            return self.send(404, "<!doctype html><p>not found</p>")
+        raw = zip_package(entries)
+        self.send_response(200)
+        self.send_header("Content-Type", "application/octet-stream")
+        self.send_header("Content-Length", str(len(raw)))
+        self.end_headers()
+        if not head:
+            self.wfile.write(raw)
 
 def main():
     global OPT

@@ -35,5 +35,35 @@ namespace CodexLauncher.Tests
                 Environment.SetEnvironmentVariable("PATH", path);
             }
         }
+
+        [Fact]
+        public void InstallOfflineRegistersThePackageTheStoreServes()
+        {
+            TestEnv.FreshAppData();
+            TestEnv.RegisterCodexStandIn();
+            try
+            {
+                using (var relay = new Relay())
+                using (var launcher = new Launcher())
+                {
+                    Environment.SetEnvironmentVariable("CODEXLINK_STORE_API_URL", "http://127.0.0.2:9/api/GetFiles");
+                    var mark = launcher.Send(new { action = "install-offline" });
+                    launcher.WaitForToast(mark, "离线安装失败，退出码 1。", 60000);
+
+                    Environment.SetEnvironmentVariable("CODEXLINK_STORE_API_URL", relay.BaseUrl + "/api/GetFiles");
+                    mark = launcher.Send(new { action = "install-offline" });
+                    launcher.WaitForToast(mark, "Codex 离线安装完成", 120000);
+                    launcher.WaitForLog(mark, "Installing with dependencies: 1");
+                }
+                var location = TestEnv.Run("powershell.exe", "-NoProfile -Command \"(Get-AppxPackage -Name OpenAI.Codex).InstallLocation\"").Trim();
+                Assert.EndsWith("OpenAI.Codex_2.0.0.0", location);
+                Assert.True(File.Exists(Path.Combine(location, "app", "Codex.exe")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("CODEXLINK_STORE_API_URL", null);
+                TestEnv.KillCodexStandIns();
+            }
+        }
     }
 }
