@@ -27,9 +27,11 @@ function global:Start-Process {
         }
         $FilePath = $exe
     }
+    # sh stays the new process's parent (no exec), so once it ends it is reaped at once, as Windows forgets an
+    # ended process, instead of lingering as a zombie until init collects the orphan.
     $psi = [Diagnostics.ProcessStartInfo]::new('/bin/sh')
     $target = (Get-Command -Name $FilePath -CommandType Application -ErrorAction Stop | Select-Object -First 1).Source
-    foreach ($arg in @('-c', 'exec "$0" "$@" </dev/null >/dev/null 2>&1', $target) + @($ArgumentList | Where-Object { $_ })) {
+    foreach ($arg in @('-c', 'exec </dev/null >/dev/null 2>&1; "$0" "$@"; exit $?', $target) + @($ArgumentList | Where-Object { $_ })) {
         $psi.ArgumentList.Add([string]$arg)
     }
     [void][Diagnostics.Process]::Start($psi)

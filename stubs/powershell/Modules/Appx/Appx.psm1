@@ -78,7 +78,7 @@ function Expand-AppxFile([string]$File, [string]$Arch) {
     }
 }
 
-function Register-AppxPath($Cmdlet, [string]$Path, [bool]$IsDependency) {
+function Register-AppxPath($Cmdlet, [string]$Path, [bool]$IsDependency, [bool]$ForceShutdown = $false) {
     $full = [IO.Path]::TrimEndingDirectorySeparator($Cmdlet.SessionState.Path.GetUnresolvedProviderPathFromPSPath($Path))
     $hostArch = [Runtime.InteropServices.RuntimeInformation]::OSArchitecture.ToString().ToLowerInvariant()
     $what = if ($IsDependency) { 'dependency' } else { 'package' }
@@ -106,7 +106,15 @@ function Register-AppxPath($Cmdlet, [string]$Path, [bool]$IsDependency) {
         Stop-AppxDeployment $Cmdlet 0x80073D10 "The package is not supported on this processor architecture." "$($identity.Name) is built for $($identity.Arch); this machine is $hostArch."
     }
     $old = Join-Path (Get-AppxDir 'registered') "$($identity.Name).json"
-    if (Test-Path -LiteralPath $old) { Remove-AppxRegistration (Get-Content -LiteralPath $old -Raw | ConvertFrom-Json) $dir }
+    if (Test-Path -LiteralPath $old) {
+        $previous = Get-Content -LiteralPath $old -Raw | ConvertFrom-Json
+        if ($ForceShutdown) {                          # -ForceApplicationShutdown: end what runs from the package
+            $running = @(Get-Process | Where-Object { $_.Path -and $_.Path.StartsWith($previous.InstallLocation.TrimEnd('/') + '/') })
+            $running | Stop-Process -Force -ErrorAction SilentlyContinue
+            $running | Wait-Process -Timeout 5 -ErrorAction SilentlyContinue
+        }
+        Remove-AppxRegistration $previous $dir
+    }
     if ($extracted) {
         $dir = Join-Path (Get-AppxDir 'packages') "$($identity.Name)_$($identity.Version)"
         if (Test-Path -LiteralPath $dir) { Remove-Item -LiteralPath $dir -Recurse -Force }
@@ -149,7 +157,7 @@ function Add-AppxPackage {
         [switch]$Register
     )
     foreach ($dep in @($DependencyPath | Where-Object { $_ })) { Register-AppxPath $PSCmdlet $dep $true }
-    Register-AppxPath $PSCmdlet $Path $false
+    Register-AppxPath $PSCmdlet $Path $false $ForceApplicationShutdown.IsPresent
 }
 
 function Get-AppxPackage {
