@@ -169,7 +169,7 @@ namespace CodexLauncher {
                     PostToast("对话备份失败: " + ex.Message, true);
                     PostLog("对话备份失败: " + ex.Message, "error");
                 }
-                if (codexWasRunning) {
+                if (codexWasRunning && conversationOperationLease != null) {
                     PostStatus("正在重新打开 Codex…");
                     await HandleLaunchCodexAsync(true, conversationOperationLease, false, null);
                 }

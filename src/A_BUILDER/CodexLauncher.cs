@@ -163,7 +163,10 @@ namespace CodexLauncher {
       } finally {
         Marshal.FreeHGlobal(zDb);
       }
-      if (rc != 0) throw new Exception("sqlite open failed, rc=" + rc);
+      if (rc != 0) {
+        sqlite3_close(db);
+        throw new Exception("sqlite open failed, rc=" + rc);
+      }
       try {
         sqlite3_busy_timeout(db, 15000);
         IntPtr zSql = AllocUtf8z(sql);
@@ -194,7 +197,10 @@ namespace CodexLauncher {
       } finally {
         Marshal.FreeHGlobal(zDb);
       }
-      if (rc != 0) throw new Exception("sqlite open failed, rc=" + rc);
+      if (rc != 0) {
+        sqlite3_close(db);
+        throw new Exception("sqlite open failed, rc=" + rc);
+      }
       try {
         sqlite3_busy_timeout(db, 15000);
         IntPtr stmt;
@@ -238,7 +244,10 @@ namespace CodexLauncher {
       } finally {
         Marshal.FreeHGlobal(zDb);
       }
-      if (rc != 0) throw new Exception("sqlite open failed, rc=" + rc);
+      if (rc != 0) {
+        sqlite3_close(db);
+        throw new Exception("sqlite open failed, rc=" + rc);
+      }
       try {
         sqlite3_busy_timeout(db, 15000);
         IntPtr stmt;
@@ -336,7 +345,10 @@ namespace CodexLauncher {
       } finally {
         Marshal.FreeHGlobal(zSource);
       }
-      if (rc != 0) throw new Exception("sqlite source open failed, rc=" + rc);
+      if (rc != 0) {
+        sqlite3_close(source);
+        throw new Exception("sqlite source open failed, rc=" + rc);
+      }
       try {
         IntPtr zDestination = AllocUtf8z(destinationPath);
         try {

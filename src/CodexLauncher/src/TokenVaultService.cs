@@ -703,6 +703,9 @@ namespace CodexLauncher
       }
       catch
       {
+        // The empty state is saved over the vault later: keep the unreadable one beside it.
+        try { File.Copy(_vaultPath, _vaultPath + "." + DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture) + ".unreadable", true); }
+        catch { }
         return new TokenVaultState();
       }
     }
@@ -944,7 +947,7 @@ namespace CodexLauncher
       if (!Uri.TryCreate((endpoint ?? "").Trim(), UriKind.Absolute, out uri)) return false;
       if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return false;
       string host = (uri.Host ?? "").Trim().ToLowerInvariant();
-      return host != "localhost" && host != "127.0.0.1" && host != "::1";
+      return host != "localhost" && host != "127.0.0.1" && host != "[::1]";
     }
 
     private static string StableId(string source, string value)

@@ -718,8 +718,10 @@ throw 'ChatGPT/Codex is not installed.'
             catch
             {
             }
-            Process proc = Process.Start(psi);
-            return proc == null ? 0 : (uint)proc.Id;
+            using (Process proc = Process.Start(psi))
+            {
+                return proc == null ? 0 : (uint)proc.Id;
+            }
         }
 
         internal static int SelectAvailableDebugPort(int preferredPort)

@@ -55,21 +55,24 @@ namespace CodexLauncher
 
         public void SaveSessionToDisk()
         {
-            Dictionary<string, object> d = new Dictionary<string, object>();
-            d["loggedIn"] = State.LoggedIn;
-            d["baseUrl"] = State.BaseUrl ?? "";
-            d["username"] = State.Username ?? "";
-            d["displayName"] = State.DisplayName ?? "";
-            d["userId"] = State.UserId ?? "";
-            d["cookieHeader"] = State.CookieHeader ?? "";
-            d["accessToken"] = State.AccessToken ?? "";
-            d["accessExpiresAt"] = State.AccessExpiresAt;
-            d["authSessionId"] = State.AuthSessionId ?? "";
-            d["quota"] = State.Quota;
-            d["usedQuota"] = State.UsedQuota;
-            string json = _json.Serialize(d);
-            string protectedText = DpapiStore.Protect(json);
-            System.IO.File.WriteAllText(AppPaths.SessionPath, protectedText, Encoding.UTF8);
+            lock (_gate)
+            {
+                Dictionary<string, object> d = new Dictionary<string, object>();
+                d["loggedIn"] = State.LoggedIn;
+                d["baseUrl"] = State.BaseUrl ?? "";
+                d["username"] = State.Username ?? "";
+                d["displayName"] = State.DisplayName ?? "";
+                d["userId"] = State.UserId ?? "";
+                d["cookieHeader"] = State.CookieHeader ?? "";
+                d["accessToken"] = State.AccessToken ?? "";
+                d["accessExpiresAt"] = State.AccessExpiresAt;
+                d["authSessionId"] = State.AuthSessionId ?? "";
+                d["quota"] = State.Quota;
+                d["usedQuota"] = State.UsedQuota;
+                string json = _json.Serialize(d);
+                string protectedText = DpapiStore.Protect(json);
+                System.IO.File.WriteAllText(AppPaths.SessionPath, protectedText, Encoding.UTF8);
+            }
         }
 
         public void ClearSession()
@@ -198,8 +201,8 @@ namespace CodexLauncher
                     State.RefreshedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                     ApplyMoneyTexts();
                     _balanceRefreshedUtc = DateTime.UtcNow;
+                    SaveSessionToDisk();
                 }
-                SaveSessionToDisk();
             }
             finally
             {
@@ -259,7 +262,7 @@ namespace CodexLauncher
                 }
             }
             catch { costQuota = -1; }
-            await RefreshBalanceAsync().ConfigureAwait(false);
+            try { await RefreshBalanceAsync().ConfigureAwait(false); } catch { }
             // Fall back to the engine's reported token counts.
             long reportedInput = GetLong(request, "inputTokens");
             long reportedOutput = GetLong(request, "outputTokens");
@@ -619,6 +622,7 @@ namespace CodexLauncher
                 // waited for the single-flight gate.
                 now = UnixNow();
                 if (!force && State.AccessExpiresAt > now + 60) return;
+                SessionState observedState = State;
 
                 HttpClientHandler handler = new HttpClientHandler();
                 handler.CookieContainer = _cookies;
@@ -648,6 +652,8 @@ namespace CodexLauncher
                         string cookieHeader = CaptureCookieHeader(resp, State.BaseUrl);
                         lock (_gate)
                         {
+                            // A sign-out while the refresh was in flight must not be undone.
+                            if (!ReferenceEquals(State, observedState)) return;
                             State.AccessToken = accessToken;
                             State.AccessExpiresAt = GetLong(data, "access_expires_at");
                             if (State.AccessExpiresAt <= 0) State.AccessExpiresAt = GetLong(data, "accessExpiresAt");
@@ -660,8 +666,8 @@ namespace CodexLauncher
                                 GetString(user, "user_id"),
                                 State.UserId);
                             State.CookieHeader = cookieHeader;
+                            SaveSessionToDisk();
                         }
-                        SaveSessionToDisk();
                     }
                 }
             }

@@ -389,6 +389,7 @@ namespace CodexLauncher
             catch (Exception ex)
             {
                 PostLog("余额调试: " + PublicMessageSanitizer.Sanitize(ex.Message), "debug");
+                if (interactive) PostToast("刷新余额失败：" + PublicMessageSanitizer.Sanitize(ex.Message), true);
             }
             finally
             {
@@ -614,7 +615,7 @@ namespace CodexLauncher
                     if (n <= 0) break;
                     read += n;
                 }
-                if (!File.Exists(path) || new FileInfo(path).Length != bytes.Length)
+                if (!File.Exists(path) || !System.Linq.Enumerable.SequenceEqual(File.ReadAllBytes(path), bytes))
                 {
                     File.WriteAllBytes(path, bytes);
                 }
@@ -721,6 +722,9 @@ namespace CodexLauncher
                 });
                 errThread.IsBackground = true;
                 errThread.Start();
+                // A process that stalls with its output open would hold the read loop: end it at the timeout.
+                bool timedOut = false;
+                var killTimer = new System.Threading.Timer(_ => { timedOut = true; try { p.Kill(); } catch { } }, null, timeoutSeconds * 1000, Timeout.Infinite);
                 string line;
                 while ((line = p.StandardOutput.ReadLine()) != null)
                 {
@@ -741,7 +745,7 @@ namespace CodexLauncher
                         var parts = line.Split(new[] { '|' }, 3);
                         double pct = 0;
                         string meta = "";
-                        if (parts.Length >= 2) double.TryParse(parts[1], out pct);
+                        if (parts.Length >= 2) double.TryParse(parts[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out pct);
                         if (parts.Length >= 3) meta = parts[2];
                         PostProgress("离线安装 Codex", pct, meta, false, false, false);
                         PostLog(meta, "info");
@@ -761,7 +765,8 @@ namespace CodexLauncher
                             PostProgress("离线安装 Codex", 8, "查询离线包…", true, false, false);
                     }
                 }
-                if (!p.WaitForExit(timeoutSeconds * 1000))
+                killTimer.Dispose();
+                if (timedOut || !p.WaitForExit(timeoutSeconds * 1000))
                 {
                     try { p.Kill(); } catch { }
                     throw new TimeoutException("进程超时: " + fileName);
