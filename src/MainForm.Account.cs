@@ -1,27 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Drawing;
 using System.Globalization;
 using System.IO;
-using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using System.Web.Script.Serialization;
-using System.IO.Compression;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Application = System.Windows.Forms.Application;
-using Button = System.Windows.Forms.Button;
 using Color = System.Drawing.Color;
-using ComboBox = System.Windows.Forms.ComboBox;
-using DataGridView = System.Windows.Forms.DataGridView;
-using DialogResult = System.Windows.Forms.DialogResult;
-using DataGridViewColumn = System.Windows.Forms.DataGridViewColumn;
-using DataGridViewPasswordCell = System.Windows.Forms.DataGridViewTextBoxCell;
 using Path = System.IO.Path;
-using Panel = System.Windows.Forms.Panel;
 using Timer = System.Windows.Forms.Timer;
 
 namespace CodexLauncher

@@ -1,14 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
-using System.Security.Cryptography;
-using Microsoft.Win32;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using ResourceSet = System.Resources.ResourceSet;
 
 namespace CodexLauncher
 {

@@ -1,8 +1,3 @@
-using System;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Web.Script.Serialization;
-
 namespace CodexLauncher
 {
     internal sealed class UpdateInfo
