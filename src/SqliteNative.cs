@@ -120,7 +120,7 @@ namespace CodexLauncher {
             int offset = 0;
             while (offset < buf.Length) {
               int n = stream.Read(buf, offset, buf.Length - offset);
-              if (n <= 0) throw new System.IO.EndOfStreamException("读取 SQLite 运行库失败。");
+              if (n <= 0) throw new EndOfStreamException("读取 SQLite 运行库失败。");
               offset += n;
             }
             File.WriteAllBytes(dllPath, buf);
@@ -163,7 +163,7 @@ namespace CodexLauncher {
       } finally {
         Marshal.FreeHGlobal(zDb);
       }
-      if (rc != 0) {
+      if (rc != SqliteOk) {
         sqlite3_close(db);
         throw new Exception("sqlite open failed, rc=" + rc);
       }
@@ -176,7 +176,7 @@ namespace CodexLauncher {
         } finally {
           Marshal.FreeHGlobal(zSql);
         }
-        if (rc != 0) {
+        if (rc != SqliteOk) {
           string msg = PtrToUtf8(errMsg);
           if (errMsg != IntPtr.Zero) sqlite3_free(errMsg);
           throw new Exception("sqlite exec failed, rc=" + rc + ", " + msg);
@@ -197,7 +197,7 @@ namespace CodexLauncher {
       } finally {
         Marshal.FreeHGlobal(zDb);
       }
-      if (rc != 0) {
+      if (rc != SqliteOk) {
         sqlite3_close(db);
         throw new Exception("sqlite open failed, rc=" + rc);
       }
@@ -210,7 +210,7 @@ namespace CodexLauncher {
         } finally {
           Marshal.FreeHGlobal(zSql);
         }
-        if (rc != 0) throw new Exception("sqlite prepare failed, rc=" + rc);
+        if (rc != SqliteOk) throw new Exception("sqlite prepare failed, rc=" + rc);
         try {
           while (true) {
             rc = sqlite3_step(stmt);
@@ -244,7 +244,7 @@ namespace CodexLauncher {
       } finally {
         Marshal.FreeHGlobal(zDb);
       }
-      if (rc != 0) {
+      if (rc != SqliteOk) {
         sqlite3_close(db);
         throw new Exception("sqlite open failed, rc=" + rc);
       }
@@ -257,7 +257,7 @@ namespace CodexLauncher {
         } finally {
           Marshal.FreeHGlobal(zSql);
         }
-        if (rc != 0) throw new Exception("sqlite prepare failed, rc=" + rc + ", " + PtrToUtf8(sqlite3_errmsg(db)));
+        if (rc != SqliteOk) throw new Exception("sqlite prepare failed, rc=" + rc + ", " + PtrToUtf8(sqlite3_errmsg(db)));
         try {
           int columnCount = sqlite3_column_count(stmt);
           string[] names = new string[columnCount];
@@ -345,7 +345,7 @@ namespace CodexLauncher {
       } finally {
         Marshal.FreeHGlobal(zSource);
       }
-      if (rc != 0) {
+      if (rc != SqliteOk) {
         sqlite3_close(source);
         throw new Exception("sqlite source open failed, rc=" + rc);
       }
@@ -356,7 +356,7 @@ namespace CodexLauncher {
         } finally {
           Marshal.FreeHGlobal(zDestination);
         }
-        if (rc != 0) throw new Exception("sqlite destination open failed, rc=" + rc);
+        if (rc != SqliteOk) throw new Exception("sqlite destination open failed, rc=" + rc);
         sqlite3_busy_timeout(source, 30000);
         sqlite3_busy_timeout(destination, 30000);
         IntPtr zMain = AllocUtf8z("main");
@@ -377,13 +377,13 @@ namespace CodexLauncher {
               Thread.Sleep(100);
               continue;
             }
-            if (rc != 0) throw new Exception("sqlite backup failed, rc=" + rc + ", " + PtrToUtf8(sqlite3_errmsg(destination)));
+            if (rc != SqliteOk) throw new Exception("sqlite backup failed, rc=" + rc + ", " + PtrToUtf8(sqlite3_errmsg(destination)));
           }
         } finally {
           Marshal.FreeHGlobal(zMain);
           if (backup != IntPtr.Zero) {
             int finishRc = sqlite3_backup_finish(backup);
-            if (finishRc != 0 && rc == SqliteDone) throw new Exception("sqlite backup finish failed, rc=" + finishRc);
+            if (finishRc != SqliteOk && rc == SqliteDone) throw new Exception("sqlite backup finish failed, rc=" + finishRc);
           }
         }
       } finally {
