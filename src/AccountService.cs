@@ -173,9 +173,8 @@ namespace CodexLauncher
                 SessionState observedState = State;
                 string observedUserId = observedState.UserId ?? "";
                 string observedBaseUrl = observedState.BaseUrl ?? "";
-                Dictionary<string, object> envelope = await GetJsonAsync(
+                Dictionary<string, object> data = await GetJsonAsync(
                     "/api/user/self?codexlink_ts=" + UnixNowMilliseconds().ToString()).ConfigureAwait(false);
-                Dictionary<string, object> data = envelope;
                 long quota = GetLong(data, "quota");
                 long usedQuota = GetLong(data, "used_quota");
                 if (usedQuota == 0) usedQuota = GetLong(data, "usedQuota");
@@ -237,8 +236,7 @@ namespace CodexLauncher
             long observedMillis = GetLong(request, "observedAt");
             if (observedMillis <= 0)
             {
-                TimeSpan ut = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                observedMillis = (long)ut.TotalMilliseconds;
+                observedMillis = UnixNowMilliseconds();
             }
             long observedUnix = observedMillis / 1000;
             long start = Math.Max(0, observedUnix - 180);
@@ -309,8 +307,7 @@ namespace CodexLauncher
             if (!State.LoggedIn) return results;
             try
             {
-                TimeSpan ut = DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                long now = (long)ut.TotalSeconds;
+                long now = UnixNow();
                 long start = Math.Max(0, now - Math.Max(30, secondsBack));
                 string url = "/api/log/self?type=2&p=1&page_size=20&start_timestamp=" + start + "&end_timestamp=" + (now + 5);
                 Dictionary<string, object> r = await GetJsonAsync(url).ConfigureAwait(false);
