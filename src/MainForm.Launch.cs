@@ -145,7 +145,7 @@ namespace CodexLauncher
                     if (release == null) throw new InvalidOperationException("更新信息格式无效");
                     var tag = GetDictionaryString(release, "tag_name");
                     var latest = ParseReleaseVersion(tag);
-                    var current = ParseReleaseVersion("1.7");
+                    var current = ParseReleaseVersion(Program.AppVersion);
                     if (latest == null || current == null) throw new InvalidOperationException("版本号格式无效");
                     if (latest <= current)
                     {
@@ -167,7 +167,7 @@ namespace CodexLauncher
                     PostWeb(new
                     {
                         type = "update-available",
-                        currentVersion = "1.7",
+                        currentVersion = Program.AppVersion,
                         version = _availableUpdate.Version,
                         title = _availableUpdate.Title,
                         notes = _availableUpdate.Notes,

@@ -100,7 +100,7 @@ namespace CodexLauncher
             _injector.StatusChanged += (status) => PostStatus(status);
             _tokenVault = new TokenVaultService();
             _tokenImport = new TokenImportService(_account, (msg, level) => PostLog(msg, level), _tokenVault);
-            _conversationHistory = new ConversationHistoryService(GetCodexRootPath(), "1.7");
+            _conversationHistory = new ConversationHistoryService(GetCodexRootPath(), Program.AppVersion);
 
             LoadSettings();
             _account.QuotaPerUnit = _settings.QuotaPerUnit;
@@ -149,7 +149,7 @@ namespace CodexLauncher
             _webView.CoreWebView2.WebMessageReceived += HandleWebMessage;
             _webView.CoreWebView2.NewWindowRequested += (s, e) => { e.Handled = true; };
             var launcherIndexPath = Path.Combine(assetsRoot(), "launcher-ui", "index.html");
-            var launcherIndexUri = new Uri(launcherIndexPath).AbsoluteUri + "?v=" + Uri.EscapeDataString("1.7");
+            var launcherIndexUri = new Uri(launcherIndexPath).AbsoluteUri + "?v=" + Uri.EscapeDataString(Program.AppVersion);
             _webView.CoreWebView2.Navigate(launcherIndexUri);
 
             SetupDrag();
@@ -241,7 +241,7 @@ namespace CodexLauncher
         {
             _uiReady = true;
             PostWeb(new { type = "assets", logo = ReadEmbeddedDataUrl("app-logo.png", "image/png"), qr = ReadEmbeddedDataUrl("support-qr.png", "image/png") });
-            PostWeb(new { type = "settings", baseUrl = _settings.BaseUrl, username = _settings.Username, password = (_settings.RememberPassword ? SafeUnprotectPassword() : ""), debugPort = _settings.DebugPort, version = "1.7", name = "CodexLink" });
+            PostWeb(new { type = "settings", baseUrl = _settings.BaseUrl, username = _settings.Username, password = (_settings.RememberPassword ? SafeUnprotectPassword() : ""), debugPort = _settings.DebugPort, version = Program.AppVersion, name = Program.AppName });
             PostBalance();
             PostStatus(_injector.Status);
             PostLog("启动器就绪。", "ok");
