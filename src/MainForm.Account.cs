@@ -16,7 +16,7 @@ namespace CodexLauncher
 {
     internal sealed partial class MainForm : Form
     {
-        private async void InitializeWebArchitecture()
+        private async void InitializeWebView()
         {
             _webView = new WebView2 { Dock = DockStyle.Fill };
             Controls.Add(_webView);

@@ -116,12 +116,12 @@ namespace CodexLauncher
             }
             catch (Exception ex)
             {
-                var answer = PublicMessageSanitizer.ToChinese(ex.Message);
-                PostProgress("导入 API 失败", 100, answer, false, true, true);
+                var message = PublicMessageSanitizer.ToChinese(ex.Message);
+                PostProgress("导入 API 失败", 100, message, false, true, true);
                 PostStep("import-api", "error");
                 PostStatus("导入失败");
-                PostToast(answer, true);
-                PostLog("导入 API 失败：" + answer, "error");
+                PostToast(message, true);
+                PostLog("导入 API 失败：" + message, "error");
             }
         }
     }

@@ -140,15 +140,15 @@ namespace CodexLauncher
             };
             Controls.Add(_webView);
             await _webView.EnsureCoreWebView2Async(_webEnvironment);
-            _webView.CoreWebView2.SetVirtualHostNameToFolderMapping("launcher.local", assetsRoot(), CoreWebView2HostResourceAccessKind.Allow);
-            _webView.CoreWebView2.SetVirtualHostNameToFolderMapping("launcher.assets", assetsRoot(), CoreWebView2HostResourceAccessKind.Allow);
+            _webView.CoreWebView2.SetVirtualHostNameToFolderMapping("launcher.local", AssetsRoot(), CoreWebView2HostResourceAccessKind.Allow);
+            _webView.CoreWebView2.SetVirtualHostNameToFolderMapping("launcher.assets", AssetsRoot(), CoreWebView2HostResourceAccessKind.Allow);
             _paymentCheckout = new PaymentCheckoutView();
             _paymentCheckout.LogRequested += (msg, level) => PostLog(msg, level);
             _paymentCheckout.RecoverTokenRequested += (orderNo, tokenKey) => Task.Run(() => _tokenImport.RecoverTokenFromPaymentOrder(orderNo, tokenKey));
             _paymentCheckout.Create();
             _webView.CoreWebView2.WebMessageReceived += HandleWebMessage;
             _webView.CoreWebView2.NewWindowRequested += (s, e) => { e.Handled = true; };
-            var launcherIndexPath = Path.Combine(assetsRoot(), "launcher-ui", "index.html");
+            var launcherIndexPath = Path.Combine(AssetsRoot(), "launcher-ui", "index.html");
             var launcherIndexUri = new Uri(launcherIndexPath).AbsoluteUri + "?v=" + Uri.EscapeDataString(Program.AppVersion);
             _webView.CoreWebView2.Navigate(launcherIndexUri);
 
@@ -579,7 +579,7 @@ namespace CodexLauncher
 
         private async Task DoImportApiAsync()
         {
-            string json = Convert.ToString(_settings.ApiProfilesJson ?? "");
+            string json = _settings.ApiProfilesJson ?? "";
             var result = await _tokenImport.ImportApiAsync(json).ConfigureAwait(false);
             if (result.Ok)
             {
