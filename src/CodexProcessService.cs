@@ -521,8 +521,8 @@ throw 'ChatGPT/Codex is not installed.'
                     }
                 }
                 while (Process32NextW(snapshot, ref entry));
-                const uint ERROR_NO_MORE_FILES = 18;
-                if (Marshal.GetLastWin32Error() != unchecked((int)ERROR_NO_MORE_FILES))
+                const int ERROR_NO_MORE_FILES = 18;
+                if (Marshal.GetLastWin32Error() != ERROR_NO_MORE_FILES)
                 {
                     throw new InvalidOperationException("进程树读取不完整，已中止操作。");
                 }
