@@ -105,8 +105,7 @@ namespace CodexLauncher
                     {
                         throw new InvalidOperationException(ApiFailureMessage(envelope, (int)resp.StatusCode, "登录失败，请检查用户名、密码和服务地址。"));
                     }
-                    object dataObj = envelope.ContainsKey("data") ? envelope["data"] : null;
-                    Dictionary<string, object> data = dataObj as Dictionary<string, object>;
+                    Dictionary<string, object> data = GetDictionary(envelope, "data");
                     if (data != null && GetBool(data, "require_2fa"))
                     {
                         throw new InvalidOperationException("该账号需要 2FA。请先在网页完成二次验证，或关闭 2FA 后再用启动器登录。");
