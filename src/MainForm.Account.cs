@@ -41,9 +41,9 @@ namespace CodexLauncher
         {
             if (Interlocked.CompareExchange(ref _launcherOperationActive, 1, 0) != 0) { PostToast("正在处理，请稍候。", false); return; }
             PostWeb(new { type = "launcher-operation", active = true, action });
-            var timer = Stopwatch.StartNew();
+            var clock = Stopwatch.StartNew();
             try { await Task.Run(operation).ConfigureAwait(false); }
-            finally { RefreshRoutesUi(true); Interlocked.Exchange(ref _launcherOperationActive, 0); PostWeb(new { type = "launcher-operation", active = false, action }); PostLog("操作处理耗时 " + (timer.Elapsed.TotalSeconds.ToString("0.00", CultureInfo.InvariantCulture)) + " 秒。", "info"); }
+            finally { RefreshRoutesUi(true); Interlocked.Exchange(ref _launcherOperationActive, 0); PostWeb(new { type = "launcher-operation", active = false, action }); PostLog("操作处理耗时 " + clock.Elapsed.TotalSeconds.ToString("0.00", CultureInfo.InvariantCulture) + " 秒。", "info"); }
         }
 
         private async Task HandleRegisterAsync(Dictionary<string, object> payload)
